@@ -127,8 +127,10 @@ if (app.Environment.IsDevelopment())
 app.UseHttpsRedirection();
 
 app.UseAuthorization();
+app.UseApiKey();
 
 app.MapControllers()
-    .RequireAuthorization(); // When using the Auhorize check filter
+    .RequireAuthorization() // When using the Auhorize check filter
+    .RequireApiKey(builder.Configuration["ApiKey"]!);
 
 app.Run();

@@ -51,7 +51,7 @@ public class ApiKeyAuthorizationFilter : IAuthorizationFilter
     private static string GetApiKeyFromHeader(AuthorizationFilterContext context)
     {
         var typedHeaders = context.HttpContext.Request.GetTypedHeaders();
-        var keyValue = typedHeaders.Get<string?>("x-api-key");
+        string? keyValue = typedHeaders.Headers["x-api-key"];
 
         return keyValue;
     }
