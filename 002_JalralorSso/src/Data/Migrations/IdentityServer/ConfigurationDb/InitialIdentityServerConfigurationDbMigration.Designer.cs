@@ -8,6 +8,8 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Jalralor.Sso.Data.Migrations.IdentityServer.ConfigurationDb
 {
+    [DbContext(typeof(ConfigurationDbContext))]
+    [Migration("20261214000000_InitialIdentityServerConfigurationDbMigration")]
     public partial class InitialIdentityServerConfigurationDbMigration : Migration
     {
         public InitialIdentityServerConfigurationDbMigration()

@@ -1,0 +1,6 @@
+namespace Jalralor.Sso.ViewModels;
+
+public class EnableSmsViewModel
+{
+    public string Code { get; set; } = string.Empty;
+}

@@ -1,0 +1,10 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace Jalralor.Sso.ViewModels;
+
+public class SetPhoneNumberViewModel
+{
+    [Required]
+    [Phone]
+    public string PhoneNumber { get; set; } = string.Empty;
+}
