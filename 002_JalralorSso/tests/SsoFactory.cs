@@ -66,6 +66,10 @@ public class SsoFactory : WebApplicationFactory<Program>
         return await client.PostAsync(url, new FormUrlEncodedContent(form));
     }
 
+    /// <summary>The page's text, HTML entities decoded.</summary>
+    public static async Task<string> ReadAsync(HttpResponseMessage response) =>
+        WebUtility.HtmlDecode(await response.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
+
     /// <summary>Registers a user through the Identity UI, which signs them in on that client.</summary>
     public async Task<HttpClient> RegisterAsync(string email, string password = "Passw0rd!")
     {

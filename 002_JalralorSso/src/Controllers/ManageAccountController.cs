@@ -176,7 +176,7 @@ public class ManageAccountController : Controller
     {
         if (!ModelState.IsValid)
         {
-            return View(model);
+            return View("~/Views/ManageAccount/SetPhoneNumber.cshtml", model);
         }
 
         var user = await _userManager.GetUserAsync(User);
@@ -310,7 +310,7 @@ public class ManageAccountController : Controller
     {
         // No codes in TempData means a direct visit or a reload after the single read, so there is
         // nothing to show.
-        if (RecoveryCodes.Length == 0)
+        if (RecoveryCodes == null || RecoveryCodes.Length == 0)
         {
             return RedirectToAction("MultiFactorAuthentication");
         }
