@@ -16,6 +16,7 @@ builder.Services.AddControllersWithViews();
 builder.Services.AddRazorPages();
 builder.Services.AddHttpClient();
 builder.Services.AddHttpContextAccessor();
+builder.Services.AddCors();
 
 builder.Services.AddSingleton<ISigningCredentialsService, SigningCredentialsService>();
 builder.Services.AddTransient<IViewModelFactory, ViewModelFactory>();
@@ -44,6 +45,8 @@ using (var scope = app.Services.CreateScope())
 app.UseHttpsRedirection();
 app.UseStaticFiles();
 app.UseRouting();
+// The API's Swagger UI exchanges its authorization code from the browser.
+app.UseCors(policy => policy.WithOrigins("https://localhost:5001").AllowAnyHeader().AllowAnyMethod());
 app.UseIdentityServer();
 app.UseAuthorization();
 

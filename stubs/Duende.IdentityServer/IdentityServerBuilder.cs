@@ -46,7 +46,7 @@ public static class IdentityServerServiceCollectionExtensions
                     .AllowClientCredentialsFlow()
                     .AllowRefreshTokenFlow()
                     .AllowCustomFlow(CibaGrantType);
-                options.AddEphemeralEncryptionKey().AddEphemeralSigningKey().DisableAccessTokenEncryption();
+                options.AddDevelopmentEncryptionCertificate().AddDevelopmentSigningCertificate().DisableAccessTokenEncryption();
                 options.UseAspNetCore().EnableAuthorizationEndpointPassthrough().EnableTokenEndpointPassthrough();
 
                 // GET connect/token is the SSO's own endpoint (ConnectController): leave it to MVC.
