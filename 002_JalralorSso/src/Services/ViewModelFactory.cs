@@ -1,4 +1,3 @@
-using System.Text;
 using System.Text.Encodings.Web;
 using Jalralor.Sso.Models;
 using Jalralor.Sso.ViewModels;
@@ -35,17 +34,11 @@ public class ViewModelFactory : IViewModelFactory
             key = await _userManager.GetAuthenticatorKeyAsync(user);
         }
 
-        // Shown in groups of four, lower-case, as authenticator apps accept it typed in.
-        var sharedKey = new StringBuilder();
-        for (var i = 0; i < key!.Length; i += 4)
-        {
-            sharedKey.Append(key.AsSpan(i, Math.Min(4, key.Length - i))).Append(' ');
-        }
-
         var email = await _userManager.GetEmailAsync(user);
         return new EnableAuthenticatorViewModel
         {
-            SharedKey = sharedKey.ToString().TrimEnd().ToLowerInvariant(),
+            // Shown in groups of four, lower-case, as authenticator apps accept it typed in.
+            SharedKey = string.Join(' ', key!.Chunk(4).Select(group => new string(group))).ToLowerInvariant(),
             AuthenticatorUri = $"otpauth://totp/{_urlEncoder.Encode("Jalralor")}:{_urlEncoder.Encode(email!)}?secret={key}&issuer={_urlEncoder.Encode("Jalralor")}&digits=6"
         };
     }
