@@ -158,11 +158,12 @@ namespace Jalralor.Oauth
                     }
                 }
 
-                return true;
+                return IsValidToken();
             }
             catch
             {
                 _token = string.Empty;
+                _refreshToken = string.Empty;
                 _expires = DateTime.MinValue;
             }
             finally

@@ -92,6 +92,28 @@ public class OAuthServiceTests
     }
 
     [Fact]
+    public async Task AnswerWithoutExpiryGivesEmptyStringsInsteadOfLooping()
+    {
+        var endpoint = new FakeTokenEndpoint(HttpStatusCode.OK, """{"access_token":"abc","token_type":"Bearer"}""");
+
+        Assert.Equal((string.Empty, string.Empty), await Task.Run(CreateService(endpoint).GetAccessToken).WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Single(endpoint.Requests);
+    }
+
+    [Fact]
+    public async Task RefusedRefreshTokenFallsBackToClientCredentials()
+    {
+        var endpoint = new FakeTokenEndpoint(HttpStatusCode.BadRequest, """{"error":"invalid_grant"}""");
+        var service = CreateService(endpoint);
+        service.SetInitialState("Bearer", "old", "r1", DateTime.UtcNow.AddMinutes(-1).ToString("O"));
+
+        await service.GetAccessToken();
+        await service.GetAccessToken();
+
+        Assert.Equal(new[] { "refresh_token", "client_credentials" }, endpoint.Requests.Select(request => request.Form["grant_type"]));
+    }
+
+    [Fact]
     public void ValidateRefusesEachMissingOption()
     {
         var missing = new Action<OAuthServiceOptions>[]

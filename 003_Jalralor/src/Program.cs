@@ -69,7 +69,7 @@ builder.Services
     .AddJwtBearer("Bearer", options =>
     {
         options.Authority = issuerUri;
-        options.TokenValidationParameters.ValidateAudience = false;
+        options.TokenValidationParameters.ValidateAudience = true;
         options.TokenValidationParameters.ValidAudiences = new[] { "urn:books", "urn:authors" };
         options.TokenValidationParameters.ValidTypes = new[] { "at+jwt" };
         options.TokenValidationParameters.ClockSkew = TimeSpan.Zero;

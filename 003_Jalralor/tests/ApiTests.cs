@@ -41,9 +41,10 @@ public class ApiTests : IClassFixture<WebApplicationFactory<Program>>
             })));
     }
 
-    private static string CreateToken() => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+    private static string CreateToken(string audience = "urn:books") => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
     {
         Issuer = Issuer,
+        Audience = audience,
         TokenType = "at+jwt",
         Subject = new ClaimsIdentity([new Claim("sub", "1"), new Claim("scope", "books.read")]),
         SigningCredentials = new SigningCredentials(SigningKey, SecurityAlgorithms.HmacSha256),
@@ -63,6 +64,7 @@ public class ApiTests : IClassFixture<WebApplicationFactory<Program>>
         var token = CreateToken();
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await GetBooks("api/books", null, ApiKey)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await GetBooks("api/books", CreateToken("urn:other"), ApiKey)).StatusCode);
         var keyless = await GetBooks("api/books", token);
         Assert.Equal(HttpStatusCode.Unauthorized, keyless.StatusCode);
         Assert.Equal("Api key must be provided", await keyless.Content.ReadAsStringAsync());

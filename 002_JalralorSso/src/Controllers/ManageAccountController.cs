@@ -130,7 +130,11 @@ public class ManageAccountController : Controller
 
         var isTwoFactorEnabled = await _userManager.SetTwoFactorEnabledAsync(user, true);
         if (isTwoFactorEnabled != IdentityResult.Success)
+        {
             ModelState.AddModelError("Code", _localizer["InvalidCode"]!);
+            return View("~/Views/ManageAccount/EnableEmail2FA.cshtml");
+        }
+
         return RedirectToAction(nameof(MultiFactorAuthentication));
     }
 
@@ -194,6 +198,8 @@ public class ManageAccountController : Controller
             {
                 ModelState.AddModelError(error.Code, error.Description);
             }
+
+            return View("~/Views/ManageAccount/SetPhoneNumber.cshtml", model);
         }
 
         return RedirectToAction("EnableSms2FA");
@@ -232,7 +238,11 @@ public class ManageAccountController : Controller
 
         var isTwoFactorEnabled = await _userManager.SetTwoFactorEnabledAsync(user, true);
         if (isTwoFactorEnabled != IdentityResult.Success)
+        {
             ModelState.AddModelError("Code", _localizer["InvalidCode"]!);
+            return View("~/Views/ManageAccount/EnableSms2FA.cshtml");
+        }
+
         return RedirectToAction(nameof(MultiFactorAuthentication));
     }
 
