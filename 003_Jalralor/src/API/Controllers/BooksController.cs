@@ -17,7 +17,7 @@ namespace Jalralor.API.Controllers
         [HttpGet]
         public IActionResult Get()
         {
-            var nourriture = new Book[]
+            var books = new Book[]
             {
                 new()
                 {
@@ -42,7 +42,7 @@ namespace Jalralor.API.Controllers
                 }
             };
 
-            return Ok(nourriture);
+            return Ok(books);
         }
     }
 }
