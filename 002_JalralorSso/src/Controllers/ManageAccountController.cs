@@ -128,8 +128,8 @@ public class ManageAccountController : Controller
             await _userManager.ConfirmEmailAsync(user, emailConfirmationToken);
         }
 
-        var isTwoFactorEnabled = await _userManager.SetTwoFactorEnabledAsync(user, true);
-        if (isTwoFactorEnabled != IdentityResult.Success)
+        var enable2faResult = await _userManager.SetTwoFactorEnabledAsync(user, true);
+        if (enable2faResult != IdentityResult.Success)
         {
             ModelState.AddModelError("Code", _localizer["InvalidCode"]!);
             return View("~/Views/ManageAccount/EnableEmail2FA.cshtml");
@@ -236,8 +236,8 @@ public class ManageAccountController : Controller
         var phoneNumberChangeCode = await _userManager.GenerateChangePhoneNumberTokenAsync(user, user.PhoneNumber);
         await _userManager.ChangePhoneNumberAsync(user, user.PhoneNumber, phoneNumberChangeCode);
 
-        var isTwoFactorEnabled = await _userManager.SetTwoFactorEnabledAsync(user, true);
-        if (isTwoFactorEnabled != IdentityResult.Success)
+        var enable2faResult = await _userManager.SetTwoFactorEnabledAsync(user, true);
+        if (enable2faResult != IdentityResult.Success)
         {
             ModelState.AddModelError("Code", _localizer["InvalidCode"]!);
             return View("~/Views/ManageAccount/EnableSms2FA.cshtml");
@@ -301,7 +301,6 @@ public class ManageAccountController : Controller
 
         user.TwoFactorsAuthenticationProvider = "Authenticator";
         await _userManager.SetTwoFactorEnabledAsync(user, true);
-        var userId = await _userManager.GetUserIdAsync(user);
         // Recovery codes are created only when none are left, so an existing set is kept. A null
         // result becomes empty, and ShowRecoveryCodes then sends the user back to the summary.
         if (await _userManager.CountRecoveryCodesAsync(user) == 0)
@@ -398,7 +397,6 @@ public class ManageAccountController : Controller
         }
 
         var isTwoFactorEnabled = await _userManager.GetTwoFactorEnabledAsync(user);
-        var userId = await _userManager.GetUserIdAsync(user);
         if (!isTwoFactorEnabled)
         {
             throw new InvalidOperationException(_localizer["CannotGenerateRecoveryCodes"]!);
@@ -440,7 +438,6 @@ public class ManageAccountController : Controller
         // key the user's app no longer holds.
         await _userManager.SetTwoFactorEnabledAsync(user, false);
         await _userManager.ResetAuthenticatorKeyAsync(user);
-        var userId = await _userManager.GetUserIdAsync(user);
 
         // Resetting the key changes the security stamp. Re-issuing the cookie keeps the current
         // session from being rejected by stamp validation.
